@@ -662,7 +662,6 @@ namespace WPPhoneRingPanorama
                             load_Default_crbt_info(sym =>
                             {
                                 shouYeData = sym;
-                                grid_shouye.DataContext = shouYeData;
                                 (Application.Current as App).shouYeData = shouYeData;
                                 isShouYeDataLoading = false;
                             });
@@ -676,7 +675,6 @@ namespace WPPhoneRingPanorama
                             sym_r.isSuiJiPlaymodeChecked = true;
                             shouYeData = sym_r;
                             (Application.Current as App).shouYeData = shouYeData;
-                            grid_shouye.DataContext = shouYeData;
                         }
                     }
                 }),

@@ -170,8 +170,10 @@ namespace WindowsPhone
             }
         }
 
-        private static void End()
+        /// <summary>The phone ends the app (the launcher's quit): settings are written, services stopped.</summary>
+        public static void End()
         {
+            if (Ended) return;
             Ended = true;
             IsolatedStorageSettings.ApplicationSettings.Save();
             if (App == null) return;
@@ -355,7 +357,7 @@ namespace WindowsPhone
             if (e is ProgressBar) return ((ProgressBar)e).IsIndeterminate ? "[progress]" : null;
             if (e is Image) return "[image] " + Picture(((Image)e).Source);
             if (e is ListBox) return "[list] " + ((ListBox)e).Items.Count + " items";
-            if (e is WebBrowser) return "[browser] " + System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(((WebBrowser)e).Html, "<[^>]*>|\\s+", " ")).Trim();
+            if (e is WebBrowser) return "[browser] " + System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(((WebBrowser)e).Html, "(<[^>]*>|\\s)+", " ")).Trim();
             return null;
         }
 

@@ -296,6 +296,7 @@ namespace System.IO.IsolatedStorage
     {
         private static IsolatedStorageSettings current;
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        private string file;
 
         private IsolatedStorageSettings() { }
 
@@ -303,7 +304,7 @@ namespace System.IO.IsolatedStorage
         {
             get
             {
-                if (current == null) current = Load();
+                if (current == null || current.file != FilePath) current = Load();
                 return current;
             }
         }
@@ -361,7 +362,7 @@ namespace System.IO.IsolatedStorage
 
         private static IsolatedStorageSettings Load()
         {
-            IsolatedStorageSettings settings = new IsolatedStorageSettings();
+            IsolatedStorageSettings settings = new IsolatedStorageSettings { file = FilePath };
             if (!File.Exists(FilePath)) return settings;
             foreach (XElement item in XElement.Load(FilePath).Elements("item"))
             {

@@ -113,7 +113,10 @@ namespace WPPhoneRingPanorama.views
         #region 生命周期相关操作
         private void MainPage_Loaded(object sender, RoutedEventArgs e)
         {
-            RingBoxInfo = (App.Current as App).ringInfo;
+            if (RingBoxInfo == null)
+            {//打开盒内铃音后返回时，仍操作本音乐盒
+                RingBoxInfo = (App.Current as App).ringInfo;
+            }
             lb_musicbox.Text = RingBoxInfo.songName;
             if ((App.Current as App).shouYeData != null && RingBoxInfo.crbtProId.Equals((App.Current as App).shouYeData.ringInfo.crbtProId))
             {

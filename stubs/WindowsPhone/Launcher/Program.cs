@@ -33,6 +33,7 @@ internal static class Program
             Console.WriteLine("> " + command);
             Console.WriteLine(Phone.Command(command));
         }
+        Phone.End();
         return Phone.Crash == null ? 0 : 1;
     }
 }

@@ -92,4 +92,15 @@ public class RuleTests : PhoneTest
         Assert.Contains("810030005", Service.Library(Subscriber));
         Assert.Equal("810030001", Service.DefaultRing(Subscriber));
     }
+
+    [Fact]
+    public void FirstRingBoughtStartsAnEmptyLibrary()
+    {
+        Stored("18900000002", "1", true);
+        Service.OpenCrbt((string)Settings["FIELD_USER_SESSION_KEY"]);
+        Assert.Contains("lbox_ringLib [list] 0 items", Start());
+        Do("select lbox_recommRingList 1");
+        Answer("tap btn_buy", MessageBoxResult.OK);
+        Assert.Contains("lbox_ringLib [list] 1 items\n  item 0:\n    #1 \"传奇\"", Do("back"));
+    }
 }

@@ -143,7 +143,9 @@ namespace WPPhoneRingPanorama
             if (IsolatedStorageSettings.ApplicationSettings.TryGetValue("ringinfo", out newsetringinfo))
             {
                 if (newsetringinfo.isNewer)
-                { myCrbtLib.Insert(0, newsetringinfo); (Application.Current as App).userCrbtLib.Insert(0, newsetringinfo); }
+                {
+                    if (myCrbtLib == null) { myCrbtLib = new ObservableCollection<RingInfoMode>(); (Application.Current as App).userCrbtLib = new List<RingInfoMode>(); }//彩铃库为空时购买的第一首
+                    myCrbtLib.Insert(0, newsetringinfo); (Application.Current as App).userCrbtLib.Insert(0, newsetringinfo); }
                 else { myCrbtLib.Remove(newsetringinfo); (Application.Current as App).userCrbtLib.Remove(newsetringinfo); }
                 IsolatedStorageSettings.ApplicationSettings.Remove("ringinfo");
 

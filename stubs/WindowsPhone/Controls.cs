@@ -66,7 +66,7 @@ namespace System.Windows.Controls
 
         internal override IEnumerable<FrameworkElement> VisualChildren
         {
-            get { return child is FrameworkElement ? new[] { (FrameworkElement)child } : new FrameworkElement[0]; }
+            get { return Only(child); }
         }
     }
 
@@ -94,7 +94,7 @@ namespace System.Windows.Controls
 
         internal override IEnumerable<FrameworkElement> VisualChildren
         {
-            get { return content is FrameworkElement ? new[] { (FrameworkElement)content } : new FrameworkElement[0]; }
+            get { return Only(content); }
         }
     }
 
@@ -110,7 +110,7 @@ namespace System.Windows.Controls
 
         internal override IEnumerable<FrameworkElement> VisualChildren
         {
-            get { return content is FrameworkElement ? new[] { (FrameworkElement)content } : new FrameworkElement[0]; }
+            get { return Only(content); }
         }
     }
 

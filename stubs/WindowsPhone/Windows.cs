@@ -159,6 +159,11 @@ namespace System.Windows
             get { yield break; }
         }
 
+        internal static IEnumerable<FrameworkElement> Only(object child)
+        {
+            return child is FrameworkElement ? new[] { (FrameworkElement)child } : new FrameworkElement[0];
+        }
+
         internal void Adopt(object child)
         {
             FrameworkElement element = child as FrameworkElement;

@@ -367,37 +367,27 @@ namespace System.Windows.Media.Imaging
 
 namespace System.Windows.Threading
 {
-    public class Dispatcher
-    {
-        internal Dispatcher() { }
-
-        public void BeginInvoke(Action a)
-        {
-            Phone.Post(a);
-        }
-    }
-
     public class DispatcherTimer
     {
         public TimeSpan Interval { get; set; }
         public event EventHandler Tick;
-        public bool IsEnabled { get; private set; }
+        private bool started;
 
         public void Start()
         {
-            IsEnabled = true;
+            started = true;
             Phone.Timers.Add(this);
         }
 
         public void Stop()
         {
-            IsEnabled = false;
+            started = false;
             Phone.Timers.Remove(this);
         }
 
         internal void RaiseTick()
         {
-            if (IsEnabled && Tick != null) Tick(this, EventArgs.Empty);
+            if (started && Tick != null) Tick(this, EventArgs.Empty);
         }
     }
 }
@@ -411,11 +401,6 @@ namespace System.Windows.Navigation
         internal NavigationService(Microsoft.Phone.Controls.PhoneApplicationFrame frame)
         {
             this.frame = frame;
-        }
-
-        public bool CanGoBack
-        {
-            get { return frame.CanGoBack; }
         }
 
         public bool Navigate(Uri source)

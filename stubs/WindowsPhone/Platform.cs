@@ -292,7 +292,7 @@ namespace Microsoft.Xna.Framework.Media
 namespace System.IO.IsolatedStorage
 {
     /// <summary>The app's settings, kept in a file in the folder that PHONE_SETTINGS_DIR names.</summary>
-    public sealed class IsolatedStorageSettings : IEnumerable<KeyValuePair<string, object>>
+    public sealed class IsolatedStorageSettings
     {
         private static IsolatedStorageSettings current;
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
@@ -325,11 +325,6 @@ namespace System.IO.IsolatedStorage
             set { values[key] = value; }
         }
 
-        public int Count
-        {
-            get { return values.Count; }
-        }
-
         public void Add(string key, object value) { values.Add(key, value); }
         public bool Contains(string key) { return values.ContainsKey(key); }
         public bool Remove(string key) { return values.Remove(key); }
@@ -351,8 +346,8 @@ namespace System.IO.IsolatedStorage
                 using (XmlWriter writer = value.CreateWriter()) new DataContractSerializer(pair.Value.GetType()).WriteObject(writer, pair.Value);
                 root.Add(new XElement("item", new XAttribute("key", pair.Key), new XAttribute("type", pair.Value.GetType().AssemblyQualifiedName), value.Root));
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-            root.Save(FilePath);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            root.Save(file);
         }
 
         internal static void Reset()
@@ -375,8 +370,5 @@ namespace System.IO.IsolatedStorage
             }
             return settings;
         }
-
-        public IEnumerator<KeyValuePair<string, object>> GetEnumerator() { return values.GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return values.GetEnumerator(); }
     }
 }

@@ -305,11 +305,9 @@ namespace System.Windows.Resources
         public StreamResourceInfo(Stream stream, string contentType)
         {
             Stream = stream;
-            ContentType = contentType;
         }
 
         public Stream Stream { get; }
-        public string ContentType { get; }
     }
 }
 

@@ -19,6 +19,9 @@ public class JobTests : PhoneTest
         Assert.StartsWith("== UserRegister ==", Start());
         Do("back");
         Assert.StartsWith("== IndexPage ==", Phone.Screen());
+        Do("back");
+        Assert.True(Phone.Ended);
+        Assert.Null(Phone.Crash);
     }
 
     [Fact]
@@ -143,6 +146,13 @@ public class JobTests : PhoneTest
         Assert.Equal("1", Service.PlayMode(Subscriber));
         Assert.Contains("txt_default_crbt \"茉莉花\"", screen);
         Assert.Contains("rad_guding_paly [radio x] 固定播放", screen);
+
+        Fault = path => path.Contains("setplaymode") ? "{\"result\":\"0\"}" : null;
+        screen = Answer("tap rad_suiji_play", MessageBoxResult.OK);
+        Assert.StartsWith("\n修改彩铃播放模式异常！", LastMessage);
+        Assert.Contains("rad_guding_paly [radio x] 固定播放", screen);
+        Assert.Contains("rad_suiji_play [radio  ] 随机播放", screen);
+        Assert.Equal("1", Service.PlayMode(Subscriber));
     }
 
     [Fact]
@@ -216,6 +226,10 @@ public class JobTests : PhoneTest
         Answer("tap btn_buy", MessageBoxResult.OK);
         Assert.Contains("810030012", Service.Library(Subscriber));
         Assert.Contains("lb_musicbox \"民乐音乐盒\"", Do("back"));
+        Do("select lbox_MusicBoxList 0");
+        Answer("tap btn_buy", MessageBoxResult.OK);
+        Assert.Equal("810030011", Service.DefaultRing(Subscriber));
+        Do("back");
         Do("back");
 
         Do("select lbox_ringLib 3");
@@ -247,6 +261,16 @@ public class JobTests : PhoneTest
     public void BackgroundKeepsTheDataAndResumesTheSong()
     {
         Register(Subscriber);
+        Do("select lbox_ringLib 1");
+        Do("tap btn_play");
+        Do("start");
+        Do("resume");
+        Do("start");
+        Assert.Contains("img_play [image] pause.png", Do("resume"));
+        Do("back");
+        Do("start");
+        Assert.StartsWith("== MainPage ==", Do("resume"));
+
         Do("tap btn_crbt_try_listen_shouye");
         string song = MediaPlayer.Queue.ActiveSong.Name;
         Do("start");
@@ -267,6 +291,11 @@ public class JobTests : PhoneTest
         Assert.True(Phone.Ended);
 
         Assert.Contains("btn_OK [button] 进入", Start());
+        StopService();
+        Do("tap btn_OK");
+        Assert.Null(Phone.Crash);
+        StartService();
+        Do("back");
         string screen = Do("tap btn_OK");
         Assert.StartsWith("== MainPage ==", screen);
         Assert.Contains("txt_default_crbt \"茉莉花\"", screen);

@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using CrbtServer;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Hosting;
 using WindowsPhone;
 using WPPhoneRingPanorama;
@@ -21,6 +22,8 @@ public abstract class PhoneTest : IDisposable
     private readonly string settings = Directory.CreateTempSubdirectory("phone-settings").FullName;
     private WebApplication server;
     private string url = "http://127.0.0.1:0";
+    /// <summary>Given a request's path, an answer in place of the service's, "" to drop the connection, or null.</summary>
+    protected Func<string, string> Fault = path => null;
 
     protected PhoneTest()
     {
@@ -31,6 +34,13 @@ public abstract class PhoneTest : IDisposable
     protected void StartService()
     {
         server = Program.Create(url, Service);
+        server.Use(async (context, next) =>
+        {
+            string answer = Fault(context.Request.Path);
+            if (answer == null) await next();
+            else if (answer == "") context.Abort();
+            else await context.Response.WriteAsync(answer);
+        });
         server.Start();
         url = server.Urls.First();
         WebRequest.DefaultWebProxy = new WebProxy(url);
@@ -38,7 +48,7 @@ public abstract class PhoneTest : IDisposable
 
     protected void StopService()
     {
-        server.StopAsync().Wait();
+        System.Threading.Tasks.Task.Run(() => server.StopAsync()).Wait(); // not on the phone's UI thread, which waits
     }
 
     protected static IsolatedStorageSettings Settings

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using System.Windows;
+using WindowsPhone;
 using Xunit;
 
 /// <summary>The rules and error paths that the jobs rest on.</summary>
@@ -20,7 +21,11 @@ public class RuleTests : PhoneTest
         Assert.Equal("\n必须输入正确的天翼手机号码才能获取验证码哦！", LastMessage);
         Assert.Empty(Service.Outbox);
 
+        Fault = path => path.Contains("getcheckcode") ? "false" : null;
         Do("type txtb_phonenum " + Subscriber);
+        Assert.Contains("btn_getCheckCode [button] 获取验证码\n", Do("tap btn_getCheckCode"));
+        Assert.Equal("\n获取验证码异常，请稍后再试！", LastMessage);
+        Fault = path => null;
         Do("tap btn_getCheckCode");
         Do("tap btn_register");
         Assert.Equal("\n请输入获取的验证码！", LastMessage);
@@ -44,7 +49,14 @@ public class RuleTests : PhoneTest
         Settings.Save();
         string screen = Start();
         Assert.Contains("txt_default_crbt \"茉莉花\"", screen);
-        Assert.NotEqual("0123456789abcdef0123456789abcdef", Settings["FIELD_USER_SESSION_KEY"]);
+        string key = (string)Settings["FIELD_USER_SESSION_KEY"];
+        Assert.NotEqual("0123456789abcdef0123456789abcdef", key);
+
+        int refused = 0; // only the default ring forgets the key, a few times, so that retrying with it ends too
+        Fault = path => path.Contains("getdefaultring/" + key) && refused++ < 10 ? "{\"errorcode\":\"-1\"}" : null;
+        Phone.End();
+        Assert.Contains("txt_default_crbt \"茉莉花\"", Start());
+        Assert.NotEqual(key, Settings["FIELD_USER_SESSION_KEY"]);
     }
 
     [Fact]
@@ -63,6 +75,23 @@ public class RuleTests : PhoneTest
         Assert.Contains("txt_default_crbt \"茉莉花\"", screen);
         Assert.Contains("lbox_ringLib [list] 3 items", screen);
         Assert.DoesNotContain("重新加载", screen);
+    }
+
+    [Fact]
+    public void FailedDefaultRingShowsReloadAndLeavesTheLibraryUsable()
+    {
+        Fault = path => path.Contains("getdefaultring") ? "" : null;
+        string screen = Register(Subscriber);
+        Assert.StartsWith("\n加载默认彩铃数据异常！", LastMessage);
+        Assert.Matches(@"#\d+ \[button\] 重新加载", screen);
+
+        Do("select lbox_ringLib 1");
+        Assert.DoesNotContain("btn_setdefault", Do("tap btn_setdefault"));
+        Assert.Equal("\n设置默认铃声《童年》成功！", LastMessage);
+        Assert.Equal("810030002", Service.DefaultRing(Subscriber));
+
+        Fault = path => null;
+        Assert.Contains("txt_default_crbt \"童年\"", Do("back"));
     }
 
     [Fact]
@@ -102,5 +131,28 @@ public class RuleTests : PhoneTest
         Do("select lbox_recommRingList 1");
         Answer("tap btn_buy", MessageBoxResult.OK);
         Assert.Contains("lbox_ringLib [list] 1 items\n  item 0:\n    #1 \"传奇\"", Do("back"));
+    }
+
+    [Fact]
+    public void MusicBoxSetsDefaultsWithoutGoingHomeInBetween()
+    {
+        Register(Subscriber);
+        Do("select lbox_ringLib 2");
+        Do("select lbox_MusicBoxList 1");
+        Answer("tap btn_buy", MessageBoxResult.OK);
+        Do("back");
+        Do("tap btn_setdefault");
+        Assert.Equal("\n设置默认铃声《民乐音乐盒》成功！", LastMessage);
+        Assert.Equal("810050001", Service.DefaultRing(Subscriber));
+        Assert.Contains("txt_default_crbt \"民乐音乐盒\"", Do("back"));
+
+        Do("select lbox_ringLib 3");
+        Do("select lbox_MusicBoxList 0");
+        Answer("tap btn_buy", MessageBoxResult.OK);
+        Do("back");
+        Do("select lbox_MusicBoxList 1");
+        Assert.DoesNotContain("btn_setdefault", Do("tap btn_setdefault"));
+        Assert.Equal("\n设置默认铃声《喜洋洋》成功！", LastMessage);
+        Assert.Equal("810030012", Service.DefaultRing(Subscriber));
     }
 }

@@ -86,6 +86,10 @@ namespace WPPhoneRingPanorama
             client.DownloadStringAsync(address);
             client.DownloadStringCompleted += (sender, e) =>
             {
+                if (e.Error != null)
+                {
+                    return;
+                }
                 TextReader reader = new StringReader(e.Result);
                 JsonValue json = JsonValue.Load(reader);
                 if (json.ContainsKey("errorcode"))
@@ -164,9 +168,9 @@ namespace WPPhoneRingPanorama
                     string currentSong = (string)PhoneApplicationService.Current.State["currentSong"];
                     
                     MediaPlayer.PlayPosition.Add((TimeSpan)PhoneApplicationService.Current.State["PlayPosition"]);
-                    MediaPlayer.Play(Song.FromUri(currentSong, new Uri(currentSong, UriKind.Absolute)));
                     PhoneApplicationService.Current.State.Remove("currentSong");
                     PhoneApplicationService.Current.State.Remove("PlayPosition");
+                    MediaPlayer.Play(Song.FromUri(currentSong, new Uri(currentSong, UriKind.Absolute)));
                 }
                 catch (InvalidOperationException) { }
             }

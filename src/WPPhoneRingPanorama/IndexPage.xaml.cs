@@ -33,7 +33,7 @@ namespace WPPhoneRingPanorama
 
         protected override void OnBackKeyPress(CancelEventArgs e)
         {
-            if (!NetworkInterface.GetIsNetworkAvailable() || "0".Equals(IsolatedStorageSettings.ApplicationSettings["FIELD_USER_IS_OPEN_CRBT"]))
+            if (!NetworkInterface.GetIsNetworkAvailable() || !IsolatedStorageSettings.ApplicationSettings.Contains("FIELD_USER_IS_OPEN_CRBT") || "0".Equals(IsolatedStorageSettings.ApplicationSettings["FIELD_USER_IS_OPEN_CRBT"]))
             {
                 base.OnBackKeyPress(e);
                 return;
@@ -201,10 +201,12 @@ namespace WPPhoneRingPanorama
                 else
                 {
                     this.txt_message.Text = "网络异常，开通彩铃服务失败，请稍后再试！";
+                    this.btn_openCrbt.IsEnabled = true;
                 }
             }, ex =>
             {
                 this.txt_message.Text = "网络异常，开通彩铃服务失败，请稍后再试！";
+                this.btn_openCrbt.IsEnabled = true;
             }, () =>
             {
             }

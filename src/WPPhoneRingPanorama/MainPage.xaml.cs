@@ -443,13 +443,13 @@ namespace WPPhoneRingPanorama
                         }
                         else
                         {
-                            times++;
-                            load_Default_crbt_info(loaddataCompleted, times);
+                            App.getSessionKey(() => { times++; load_Default_crbt_info(loaddataCompleted, times); });
                         }
                     }
                 }),
                 (e =>
                 {
+                    show_Btn_Reload();
                     MessageBox.Show("加载默认彩铃数据异常！" + e.Message + "\n" + e.StackTrace);
                 }),
                 (() =>
@@ -504,6 +504,10 @@ namespace WPPhoneRingPanorama
         //完成彩铃播放事件监听
         void MediaPlayer_MediaStateChanged(object sender, EventArgs e)
         {
+            if (play_btn == null)
+            {
+                return;
+            }
             switch (MediaPlayer.State)
             {
                 case MediaState.Playing:
@@ -679,10 +683,18 @@ namespace WPPhoneRingPanorama
                             (Application.Current as App).shouYeData = shouYeData;
                         }
                     }
+                    else
+                    {
+                        MessageBox.Show("修改彩铃播放模式异常！" + (jv.ContainsKey("errorcode") ? (string)jv["errorcode"] : ""));
+                        rad_guding_paly.IsChecked = !is_guding_play;
+                        rad_suiji_play.IsChecked = is_guding_play;
+                    }
                 }),
                 (e =>
                 {
                     MessageBox.Show("修改彩铃播放模式异常！" + e.Message + "\n" + e.StackTrace);
+                    rad_guding_paly.IsChecked = !is_guding_play;
+                    rad_suiji_play.IsChecked = is_guding_play;
                 }),
                 (() =>
                 {

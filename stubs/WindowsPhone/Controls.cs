@@ -352,17 +352,6 @@ namespace System.Windows.Media.Imaging
 
         public Uri UriSource { get; set; }
     }
-
-    public class WriteableBitmap : BitmapSource
-    {
-        internal WriteableBitmap(string source)
-        {
-            Source = source;
-        }
-
-        /// <summary>The file the image was decoded from, for the text screen.</summary>
-        internal string Source { get; }
-    }
 }
 
 namespace System.Windows.Threading

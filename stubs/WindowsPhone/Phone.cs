@@ -364,7 +364,6 @@ namespace WindowsPhone
         private static string Picture(ImageSource source)
         {
             if (source is BitmapImage && ((BitmapImage)source).UriSource != null) return Path.GetFileName(((BitmapImage)source).UriSource.OriginalString);
-            if (source is WriteableBitmap) return Path.GetFileName(((WriteableBitmap)source).Source);
             return "";
         }
 

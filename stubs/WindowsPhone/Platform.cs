@@ -1,5 +1,5 @@
-// Stand-in for the phone's own libraries: Microsoft.Phone (pages, frame, browser, lifetime service,
-// picture decoder), XNA's media player and title container, and IsolatedStorageSettings.
+// Stand-in for the phone's own libraries: Microsoft.Phone (pages, frame, browser, lifetime service),
+// XNA's media player and title container, and IsolatedStorageSettings.
 // No sound is made: the media player keeps the song and its state, as the app reads them.
 using System;
 using System.Collections;
@@ -17,17 +17,6 @@ using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Xna.Framework.Media;
 using WindowsPhone;
-
-namespace Microsoft.Phone
-{
-    public static class PictureDecoder
-    {
-        public static WriteableBitmap DecodeJpeg(Stream source)
-        {
-            using (source) return new WriteableBitmap(source is FileStream ? ((FileStream)source).Name : null);
-        }
-    }
-}
 
 namespace Microsoft.Phone.Controls
 {

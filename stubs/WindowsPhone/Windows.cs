@@ -246,12 +246,6 @@ namespace System.Windows
         {
             XamlLoader.LoadComponent(component, resourceLocator);
         }
-
-        public static StreamResourceInfo GetResourceStream(Uri uriResource)
-        {
-            string path = Phone.AppFile(uriResource.OriginalString);
-            return File.Exists(path) ? new StreamResourceInfo(File.OpenRead(path), null) : null;
-        }
     }
 
     public enum MessageBoxButton

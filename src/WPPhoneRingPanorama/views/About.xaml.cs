@@ -26,8 +26,10 @@ namespace WPPhoneRingPanorama.views
         {
             try
             {
-                StreamReader reader1 = new StreamReader(TitleContainer.OpenStream("html/help.html"));
-                this.webBrowser1.NavigateToString(ConvertExtendedASCII(reader1.ReadToEnd()));
+                using (StreamReader reader1 = new StreamReader(TitleContainer.OpenStream("html/help.html")))
+                {
+                    this.webBrowser1.NavigateToString(ConvertExtendedASCII(reader1.ReadToEnd()));
+                }
             }
             catch (Exception msgex)
             {

@@ -11,8 +11,7 @@ namespace WPPhoneRingPanorama.views {
 
             try {
                int va= int.Parse((String)value );
-               va /= 100;
-                return va.ToString();
+                return (va / 100.0).ToString();
                 
             }catch(Exception){
 

@@ -31,7 +31,7 @@ namespace WPPhoneRingPanorama.views
             InitializeComponent();
 
             //less than one pixel, but also don't lag the UI
-            var dispatcherTimer = new DispatcherTimer();
+            dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Interval = TimeSpan.FromMilliseconds(33.0);
             dispatcherTimer.Tick += (a, b) =>
             {
@@ -41,10 +41,8 @@ namespace WPPhoneRingPanorama.views
                 }
                 catch { }
             };
-            dispatcherTimer.Start();
 
             // Set the data context of the listbox control to the sample data
-            MediaPlayer.MediaStateChanged += new EventHandler<EventArgs>(MediaPlayer_MediaStateChanged);
             this.DataContext = this;
             this.Loaded += new RoutedEventHandler(MainPage_Loaded);
         }
@@ -170,10 +168,20 @@ namespace WPPhoneRingPanorama.views
 
 
         /**  页面跳转相关 */
+        private DispatcherTimer dispatcherTimer;
+
+        // 进入页面时订阅事件
+        protected override void OnNavigatedTo(NavigationEventArgs e)
+        {
+            dispatcherTimer.Start();
+            MediaPlayer.MediaStateChanged += new EventHandler<EventArgs>(MediaPlayer_MediaStateChanged);
+            base.OnNavigatedTo(e);
+        }
 
         // 在离开页面时取消订阅事件
         protected override void OnNavigatingFrom(NavigatingCancelEventArgs e)
         {
+            dispatcherTimer.Stop();
             MediaPlayer.MediaStateChanged -= new EventHandler<EventArgs>(MediaPlayer_MediaStateChanged);
             base.OnNavigatingFrom(e);
         }
@@ -223,7 +231,7 @@ namespace WPPhoneRingPanorama.views
                     }
                     MessageBox.Show("删除音乐盒《" + RingBoxInfo.songName + "》成功！");
                     RingBoxInfo.isNewer = false;
-                    IsolatedStorageSettings.ApplicationSettings.Add("ringinfo", RingBoxInfo);
+                    IsolatedStorageSettings.ApplicationSettings["ringinfo"] = RingBoxInfo;
                     NavigationService.Navigate(new Uri("/MainPage.xaml", UriKind.Relative));
                     return;
                 }
@@ -242,7 +250,7 @@ namespace WPPhoneRingPanorama.views
             string url = "";
             if (IsolatedStorageSettings.ApplicationSettings.TryGetValue("FIELD_USER_SESSION_KEY", out sessionkey))
             {
-                url = String.Format("http://apps.crbt-service.example/android/crbt/setdefaultring/{0}/{1}.do?songName={2}&singerName={3}", sessionkey, RingBoxInfo.crbtProId, RingBoxInfo.songName, RingBoxInfo.singerName);
+                url = String.Format("http://apps.crbt-service.example/android/crbt/setdefaultring/{0}/{1}.do?songName={2}&singerName={3}", sessionkey, RingBoxInfo.crbtProId, Uri.EscapeDataString(RingBoxInfo.songName), Uri.EscapeDataString(RingBoxInfo.singerName));
             }
             if ("".Equals(url))
             {
@@ -256,9 +264,12 @@ namespace WPPhoneRingPanorama.views
                 {
                     MessageBox.Show("设置默认铃声《" + RingBoxInfo.songName + "》成功！");
                     var shouyemode = (App.Current as App).shouYeData;
-                    shouyemode.ringInfo = RingBoxInfo;
-                    shouyemode.isTryListenBtnShow = Visibility.Collapsed;
-                    IsolatedStorageSettings.ApplicationSettings.Add("shouye", shouyemode);
+                    if (shouyemode != null)
+                    {
+                        shouyemode.ringInfo = RingBoxInfo;
+                        shouyemode.isTryListenBtnShow = Visibility.Collapsed;
+                        IsolatedStorageSettings.ApplicationSettings["shouye"] = shouyemode;
+                    }
                     btn_setdefault.IsEnabled = false;
                     btn_del.IsEnabled = false;
                     return;

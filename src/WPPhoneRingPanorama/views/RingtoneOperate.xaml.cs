@@ -52,7 +52,7 @@ namespace WPPhoneRingPanorama.views
             {
                 this.State.Remove("iscrbtplaying");
                 Uri uri = new Uri("/WPPhoneRingPanorama;component/icons/pause.png", UriKind.Relative);
-                this.img_play.Source = PictureDecoder.DecodeJpeg(Application.GetResourceStream(uri).Stream);
+                this.img_play.Source = new BitmapImage(uri);
             }
         }
        
@@ -188,7 +188,7 @@ namespace WPPhoneRingPanorama.views
             if (IsolatedStorageSettings.ApplicationSettings.TryGetValue<string>("FIELD_USER_SESSION_KEY", out usersesionkey))
             {
                 url = string.Format("http://apps.ringback.example/android/crbt/setdefaultring/{0}/{1}.do?songName={2}&singerName={3}",
-                                      usersesionkey, this.RingInfo.crbtProId, RingInfo.songName, RingInfo.singerName);
+                                      usersesionkey, this.RingInfo.crbtProId, Uri.EscapeDataString(RingInfo.songName), Uri.EscapeDataString(RingInfo.singerName));
             }
             if ("".Equals(url))
             {
@@ -207,25 +207,23 @@ namespace WPPhoneRingPanorama.views
                 {
 
 
-                    if (!IsolatedStorageSettings.ApplicationSettings.Contains("shouye"))
+                    MessageBox.Show("设置默认铃声《" + RingInfo.songName + "》成功！");
+
+
+                    ShouYeMode shouYe = (Application.Current as App).shouYeData;
+                    if (shouYe != null)
                     {
-                        MessageBox.Show("设置默认铃声《" + RingInfo.songName + "》成功！");
-
-
-                        ShouYeMode shouYe = (Application.Current as App).shouYeData;
                         shouYe.ringInfo = RingInfo;
 
-                        IsolatedStorageSettings.ApplicationSettings.Add("shouye", shouYe);
-
-
-
-                        this.stackPanel_setdefalut.Visibility = Visibility.Collapsed;
-                        this.btn_setdefault.Visibility = Visibility.Collapsed;
-                        this.btn_del.Visibility = Visibility.Collapsed;
-                        this.stackPanel_del.Visibility = Visibility.Collapsed;
-                        
-
+                        IsolatedStorageSettings.ApplicationSettings["shouye"] = shouYe;
                     }
+
+
+
+                    this.stackPanel_setdefalut.Visibility = Visibility.Collapsed;
+                    this.btn_setdefault.Visibility = Visibility.Collapsed;
+                    this.btn_del.Visibility = Visibility.Collapsed;
+                    this.stackPanel_del.Visibility = Visibility.Collapsed;
                 }
                 else
                 {
@@ -275,7 +273,7 @@ namespace WPPhoneRingPanorama.views
 
                     MessageBox.Show("删除铃声《" + RingInfo.songName + "》成功！");
                     RingInfo.isNewer = false;
-                    IsolatedStorageSettings.ApplicationSettings.Add("ringinfo", RingInfo);
+                    IsolatedStorageSettings.ApplicationSettings["ringinfo"] = RingInfo;
                     this.NavigationService.Navigate(new Uri("/MainPage.xaml", UriKind.Relative));
                 }
                 else
@@ -333,7 +331,7 @@ namespace WPPhoneRingPanorama.views
                 {
                     
                     RingInfo.isNewer = true;
-                    IsolatedStorageSettings.ApplicationSettings.Add("ringinfo", RingInfo);
+                    IsolatedStorageSettings.ApplicationSettings["ringinfo"] = RingInfo;
                     this.stackPanel_buy.Visibility = System.Windows.Visibility.Collapsed;
                     this.btn_buy.Visibility = System.Windows.Visibility.Collapsed;
                     
@@ -368,7 +366,7 @@ namespace WPPhoneRingPanorama.views
         private void setDefaultCrbt()
         {
             string setdefault = string.Format("http://apps.ringback.example/android/crbt/setdefaultring/{0}/{1}.do?songName={2}&singerName={3}",
-                IsolatedStorageSettings.ApplicationSettings["FIELD_USER_SESSION_KEY"], RingInfo.crbtProId, RingInfo.songName, RingInfo.singerName);
+                IsolatedStorageSettings.ApplicationSettings["FIELD_USER_SESSION_KEY"], RingInfo.crbtProId, Uri.EscapeDataString(RingInfo.songName), Uri.EscapeDataString(RingInfo.singerName));
             WebClientUtil.ExecuteDownString(setdefault, (TextReader tr) =>
             {
                 string result = tr.ReadToEnd();
@@ -378,8 +376,11 @@ namespace WPPhoneRingPanorama.views
 
                     MessageBox.Show("购买并设置默认铃声《" + RingInfo.songName + "》成功！");
                     ShouYeMode shouYe = (Application.Current as App).shouYeData;
-                    shouYe.ringInfo = RingInfo;
-                    IsolatedStorageSettings.ApplicationSettings.Add("shouye", shouYe);
+                    if (shouYe != null)
+                    {
+                        shouYe.ringInfo = RingInfo;
+                        IsolatedStorageSettings.ApplicationSettings["shouye"] = shouYe;
+                    }
                     
 
                 }
@@ -413,7 +414,7 @@ namespace WPPhoneRingPanorama.views
                     catch (Exception)
                     {
                         Uri uri = new Uri("/WPPhoneRingPanorama;component/icons/pause.png", UriKind.Relative);
-                        this.img_play.Source = PictureDecoder.DecodeJpeg(Application.GetResourceStream(uri).Stream);
+                        this.img_play.Source = new BitmapImage(uri);
                     }
                     break;
                   
@@ -428,7 +429,7 @@ namespace WPPhoneRingPanorama.views
                     catch (Exception)
                     {
                         Uri uri = new Uri("/WPPhoneRingPanorama;component/icons/Headset.png", UriKind.Relative);
-                        this.img_play.Source = PictureDecoder.DecodeJpeg(Application.GetResourceStream(uri).Stream);
+                        this.img_play.Source = new BitmapImage(uri);
                     }
                     break;
                   

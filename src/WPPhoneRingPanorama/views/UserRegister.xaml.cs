@@ -166,6 +166,12 @@ namespace WPPhoneRingPanorama.views
                         this.btn_getCheckCode.IsEnabled = true;
                         this.btn_register.IsEnabled = true;
                     }
+                    else
+                    {
+                        MessageBox.Show("发生网络异常，请稍后再试！");
+                        this.btn_getCheckCode.IsEnabled = true;
+                        this.btn_register.IsEnabled = true;
+                    }
 
                     return;
                 }
@@ -209,7 +215,7 @@ namespace WPPhoneRingPanorama.views
         private void getCheckCode()
         {
             string url = string.Format("http://apps.ringservice.example/android/server/getcheckcode/{0}.do?t={4}&phonetype={1}&sdkversion={2}&appversion={3}",
-             this.txtb_phonenum.Text.Trim(), AppConfig.phonetype, AppConfig.sdkversion, "1", System.DateTime.Now.Millisecond
+             this.txtb_phonenum.Text.Trim(), AppConfig.phonetype, AppConfig.sdkversion, "1", System.DateTime.Now.Ticks
                 );
              WebClient myService = new WebClient();
              myService.Headers["Cache-Control"] = "no-cache";
@@ -222,6 +228,7 @@ namespace WPPhoneRingPanorama.views
                  if (e.Error != null)
                  {
                      MessageBox.Show("获取验证码异常，请稍后再试！");
+                     this.btn_getCheckCode.IsEnabled = true;
                      return;
                  }
 
@@ -239,6 +246,7 @@ namespace WPPhoneRingPanorama.views
                  else
                  {
                      MessageBox.Show("获取验证码异常，请稍后再试！");
+                     this.btn_getCheckCode.IsEnabled = true;
                  }
              };
 

@@ -22,25 +22,25 @@ namespace WPPhoneRingPanorama.views
 {
     public partial class RingtoneOperate : PhoneApplicationPage
     {
-        public static readonly DependencyProperty songInfoProperty = 
-            DependencyProperty.Register("songInfoProperty", typeof(RingInfoMode), typeof(RingtoneOperate), new PropertyMetadata(null));
-        public RingInfoMode RingInfo { get { return (RingInfoMode)GetValue(songInfoProperty); } set { SetValue(songInfoProperty, value); } }
+        public static readonly DependencyProperty RingInfoProperty = 
+            DependencyProperty.Register("RingInfo", typeof(RingInfoMode), typeof(RingtoneOperate), new PropertyMetadata(null));
+        public RingInfoMode RingInfo { get { return (RingInfoMode)GetValue(RingInfoProperty); } set { SetValue(RingInfoProperty, value); } }
 
 
-        public static readonly DependencyProperty isExcutingProperty=
-           DependencyProperty.Register("isExcutingProperty", typeof(Boolean), typeof(RingtoneOperate), new PropertyMetadata(false));
-        public Boolean isExcuting { get { return (Boolean)GetValue(isExcutingProperty); } set { SetValue(isExcutingProperty, value); } }
+        public static readonly DependencyProperty isExecutingProperty=
+           DependencyProperty.Register("isExecuting", typeof(Boolean), typeof(RingtoneOperate), new PropertyMetadata(false));
+        public Boolean isExecuting { get { return (Boolean)GetValue(isExecutingProperty); } set { SetValue(isExecutingProperty, value); } }
 
 
 
             
 
-        private EventHandler<EventArgs> MediaStateChangedHander;
+        private EventHandler<EventArgs> MediaStateChangedHandler;
         public RingtoneOperate()
         {
             this.DataContext = this;
             InitializeComponent();
-            this.MediaStateChangedHander = new EventHandler<EventArgs>(MediaPlayer_MediaStateChanged2);
+            this.MediaStateChangedHandler = new EventHandler<EventArgs>(MediaPlayer_MediaStateChanged);
             this.Loaded += new RoutedEventHandler(RingtoneOperate_Loaded);
             
            
@@ -59,7 +59,7 @@ namespace WPPhoneRingPanorama.views
 
         protected override void OnNavigatedFrom(NavigationEventArgs e)
         {
-            MediaPlayer.MediaStateChanged-=MediaStateChangedHander;
+            MediaPlayer.MediaStateChanged-=MediaStateChangedHandler;
             if (MediaPlayer.State == MediaState.Playing)
             {
                 this.State.Add("iscrbtplaying", true);
@@ -70,7 +70,7 @@ namespace WPPhoneRingPanorama.views
         {
           
             RingInfo = (Application.Current as App).ringInfo;
-            MediaPlayer.MediaStateChanged +=MediaStateChangedHander;
+            MediaPlayer.MediaStateChanged +=MediaStateChangedHandler;
             if (this.NavigationContext.QueryString.ContainsKey("pagetype"))
             {
                 String pageType = this.NavigationContext.QueryString["pagetype"];
@@ -79,7 +79,7 @@ namespace WPPhoneRingPanorama.views
                 {
                     this.stackPanel_buy.Visibility = System.Windows.Visibility.Collapsed;
                     this.btn_buy.Visibility = System.Windows.Visibility.Collapsed;
-                    if (isDeafultCrbt(this.RingInfo.crbtProId))
+                    if (isDefaultCrbt(this.RingInfo.crbtProId))
                     {
                         this.stackPanel_del.Visibility = System.Windows.Visibility.Collapsed;
                         this.btn_del.Visibility = System.Windows.Visibility.Collapsed;
@@ -136,7 +136,7 @@ namespace WPPhoneRingPanorama.views
             }
             return bl;
         }
-        private Boolean isDeafultCrbt(string crbtproid)
+        private Boolean isDefaultCrbt(string crbtproid)
         {
             if ((Application.Current as App).shouYeData == null)
             {
@@ -183,12 +183,12 @@ namespace WPPhoneRingPanorama.views
                 MessageBox.Show("很抱歉，只有\"固定播放模式\"才能尝试设置默认铃声！\n请尝试在首页修改播放模式", "提示：", MessageBoxButton.OK);
                 return;
             }
-            string usersesionkey = "";
+            string usersessionkey = "";
             string url = "";
-            if (IsolatedStorageSettings.ApplicationSettings.TryGetValue<string>("FIELD_USER_SESSION_KEY", out usersesionkey))
+            if (IsolatedStorageSettings.ApplicationSettings.TryGetValue<string>("FIELD_USER_SESSION_KEY", out usersessionkey))
             {
                 url = string.Format("http://apps.ringback.example/android/crbt/setdefaultring/{0}/{1}.do?songName={2}&singerName={3}",
-                                      usersesionkey, this.RingInfo.crbtProId, Uri.EscapeDataString(RingInfo.songName), Uri.EscapeDataString(RingInfo.singerName));
+                                      usersessionkey, this.RingInfo.crbtProId, Uri.EscapeDataString(RingInfo.songName), Uri.EscapeDataString(RingInfo.singerName));
             }
             if ("".Equals(url))
             {
@@ -198,7 +198,7 @@ namespace WPPhoneRingPanorama.views
             }
 
 
-            isExcuting = true;
+            isExecuting = true;
 
             WebClientUtil.ExecuteDownString(url, (TextReader tr) =>
             {
@@ -236,7 +236,7 @@ namespace WPPhoneRingPanorama.views
             {
                 MessageBox.Show(ex.Message);
 
-            }, () => { isExcuting = false; });
+            }, () => { isExecuting = false; });
            
         }
 
@@ -246,12 +246,12 @@ namespace WPPhoneRingPanorama.views
             {
                 return;
             }
-            string usersesionkey = "";
+            string usersessionkey = "";
             string url = "";
-            if (IsolatedStorageSettings.ApplicationSettings.TryGetValue<string>("FIELD_USER_SESSION_KEY", out usersesionkey))
+            if (IsolatedStorageSettings.ApplicationSettings.TryGetValue<string>("FIELD_USER_SESSION_KEY", out usersessionkey))
             {
                 url = string.Format("http://apps.ringback.example/android/crbt/delring/{0}/{1}.do",
-                                      usersesionkey, RingInfo.crbtProId);
+                                      usersessionkey, RingInfo.crbtProId);
             }
             if ("".Equals(url))
             {
@@ -259,7 +259,7 @@ namespace WPPhoneRingPanorama.views
                 return;
 
             }
-            isExcuting = true;
+            isExecuting = true;
 
             WebClientUtil.ExecuteDownString(url, (TextReader tr) =>
             {
@@ -287,7 +287,7 @@ namespace WPPhoneRingPanorama.views
             {
                 MessageBox.Show(ex.Message);
 
-            }, () => { isExcuting = false; });
+            }, () => { isExecuting = false; });
         }
 
         private void btn_buy_Click(object sender, RoutedEventArgs e)
@@ -297,12 +297,12 @@ namespace WPPhoneRingPanorama.views
                 return;
             }
 
-            string usersesionkey = "";
+            string usersessionkey = "";
             string url = "";
             string phonenum = "";
-            if (!(IsolatedStorageSettings.ApplicationSettings.TryGetValue<string>("FIELD_USER_SESSION_KEY", out usersesionkey)))
+            if (!(IsolatedStorageSettings.ApplicationSettings.TryGetValue<string>("FIELD_USER_SESSION_KEY", out usersessionkey)))
             {
-                usersesionkey = "123456";
+                usersessionkey = "123456";
             }
 
 
@@ -313,7 +313,7 @@ namespace WPPhoneRingPanorama.views
             }
 
             url = string.Format("http://apps.ringback.example/android/crbt/buyring/{0}/{1}.do?phonenum={2}&chanle=YOUR_CHANNEL_ID",
-                                      usersesionkey, RingInfo.crbtProId, phonenum);
+                                      usersessionkey, RingInfo.crbtProId, phonenum);
 
 
             if ("".Equals(url))
@@ -322,7 +322,7 @@ namespace WPPhoneRingPanorama.views
                 return;
 
             }
-            isExcuting = true;
+            isExecuting = true;
 
             WebClientUtil.ExecuteDownString(url, (TextReader tr) =>
             {
@@ -337,7 +337,7 @@ namespace WPPhoneRingPanorama.views
                     
                     if ((Application.Current as App).shouYeData != null &&(Application.Current as App).shouYeData.isSuiJiPlaymodeChecked)
                     {
-                        isExcuting = false;
+                        isExecuting = false;
                         MessageBox.Show("购买铃声《" + RingInfo.songName + "》成功！");
                         return;
                     }
@@ -348,7 +348,7 @@ namespace WPPhoneRingPanorama.views
                 }
                 else
                 {
-                    isExcuting = false;
+                    isExecuting = false;
                     MessageBox.Show("购买铃声《" + RingInfo.songName + "》失败！" + result);
                     
 
@@ -357,7 +357,7 @@ namespace WPPhoneRingPanorama.views
 
             }, (Exception ex) =>
             {
-                isExcuting = false;
+                isExecuting = false;
                 MessageBox.Show(ex.Message);
 
             }, null);
@@ -365,9 +365,9 @@ namespace WPPhoneRingPanorama.views
         
         private void setDefaultCrbt()
         {
-            string setdefault = string.Format("http://apps.ringback.example/android/crbt/setdefaultring/{0}/{1}.do?songName={2}&singerName={3}",
+            string setDefaultUrl = string.Format("http://apps.ringback.example/android/crbt/setdefaultring/{0}/{1}.do?songName={2}&singerName={3}",
                 IsolatedStorageSettings.ApplicationSettings["FIELD_USER_SESSION_KEY"], RingInfo.crbtProId, Uri.EscapeDataString(RingInfo.songName), Uri.EscapeDataString(RingInfo.singerName));
-            WebClientUtil.ExecuteDownString(setdefault, (TextReader tr) =>
+            WebClientUtil.ExecuteDownString(setDefaultUrl, (TextReader tr) =>
             {
                 string result = tr.ReadToEnd();
                 if ("0".Equals(result) || !result.StartsWith("-"))
@@ -396,12 +396,12 @@ namespace WPPhoneRingPanorama.views
             {
                 MessageBox.Show(ex.Message);
 
-            }, () => { isExcuting = false; });
+            }, () => { isExecuting = false; });
         }
 
 
         //处理媒体播放状态更改的事件  
-        void MediaPlayer_MediaStateChanged2(object sender, EventArgs e)
+        void MediaPlayer_MediaStateChanged(object sender, EventArgs e)
         {
             switch (MediaPlayer.State)
             {

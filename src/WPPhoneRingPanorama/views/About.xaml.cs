@@ -19,16 +19,16 @@ namespace WPPhoneRingPanorama.views
         {
             InitializeComponent();
 
-            this.Loaded += new RoutedEventHandler(MainPage_Loaded);
+            this.Loaded += new RoutedEventHandler(About_Loaded);
         }
 
-        private void MainPage_Loaded(object sender, RoutedEventArgs e)
+        private void About_Loaded(object sender, RoutedEventArgs e)
         {
             try
             {
-                using (StreamReader reader1 = new StreamReader(TitleContainer.OpenStream("html/help.html")))
+                using (StreamReader reader = new StreamReader(TitleContainer.OpenStream("html/help.html")))
                 {
-                    this.webBrowser1.NavigateToString(ConvertExtendedASCII(reader1.ReadToEnd()));
+                    this.webBrowser1.NavigateToString(ConvertExtendedASCII(reader.ReadToEnd()));
                 }
             }
             catch (Exception msgex)
@@ -63,9 +63,8 @@ namespace WPPhoneRingPanorama.views
         private static string ConvertExtendedASCII(string HTML)
         {
             string retVal = "";
-        string strNew = HTML;
 
-            char[] chars = strNew.ToCharArray();
+            char[] chars = HTML.ToCharArray();
             foreach(char c in chars)
             {
                 if (System.Convert.ToInt32(c)>127)

@@ -24,7 +24,7 @@ namespace WPPhoneRingPanorama.views
     {
         
 
-        #region MainPage 构造函数
+        #region RingBoxOperate 构造函数
         // 构造函数
         public RingBoxOperate()
         {
@@ -44,14 +44,14 @@ namespace WPPhoneRingPanorama.views
 
             // Set the data context of the listbox control to the sample data
             this.DataContext = this;
-            this.Loaded += new RoutedEventHandler(MainPage_Loaded);
+            this.Loaded += new RoutedEventHandler(RingBoxOperate_Loaded);
         }
         #endregion
 
         #region DependencyProperty
 
-        public static readonly DependencyProperty boxInfoProperty = DependencyProperty.Register(
-             "boxInfoProperty",
+        public static readonly DependencyProperty RingBoxInfoProperty = DependencyProperty.Register(
+             "RingBoxInfo",
              typeof(RingInfoMode),
              typeof(RingBoxOperate),
              null
@@ -61,16 +61,16 @@ namespace WPPhoneRingPanorama.views
         {
             get
             {
-                return (RingInfoMode)GetValue(boxInfoProperty);
+                return (RingInfoMode)GetValue(RingBoxInfoProperty);
             }
             set
             {
-                SetValue(boxInfoProperty, value);
+                SetValue(RingBoxInfoProperty, value);
             }
         }
 
         public static readonly DependencyProperty musicBoxRingListProperty = DependencyProperty.Register(
-             "musicBoxRingListProperty",
+             "musicBoxRingList",
              typeof(ObservableCollection<RingInfoMode>),
              typeof(RingBoxOperate),
              null
@@ -88,7 +88,7 @@ namespace WPPhoneRingPanorama.views
         }
 
         public static readonly DependencyProperty isMusicBoxRingListLoadingProperty = DependencyProperty.Register(
-             "isMusicBoxRingListLoadingProperty",
+             "isMusicBoxRingListLoading",
              typeof(bool),
              typeof(RingBoxOperate),
              new PropertyMetadata(false)
@@ -109,7 +109,7 @@ namespace WPPhoneRingPanorama.views
         #endregion
 
         #region 生命周期相关操作
-        private void MainPage_Loaded(object sender, RoutedEventArgs e)
+        private void RingBoxOperate_Loaded(object sender, RoutedEventArgs e)
         {
             if (RingBoxInfo == null)
             {//打开盒内铃音后返回时，仍操作本音乐盒
@@ -199,8 +199,7 @@ namespace WPPhoneRingPanorama.views
             //跳转
             StringBuilder sb = new StringBuilder("/views/RingtoneOperate.xaml?");
             sb.Append("pagetype=").Append("boxcrbtlib");
-            string surl = sb.ToString();
-            NavigationService.Navigate(new Uri(surl, UriKind.Relative));
+            NavigationService.Navigate(new Uri(sb.ToString(), UriKind.Relative));
         }
         //铃声盒单个铃声界面删除点击事件
         private void btn_del_Click(object sender, RoutedEventArgs e)

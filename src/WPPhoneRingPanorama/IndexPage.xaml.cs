@@ -134,8 +134,7 @@ namespace WPPhoneRingPanorama
                     if (!IsolatedStorageSettings.ApplicationSettings.Contains("FIELD_USER_SESSION_KEY"))
                     {
                         txt_message.Text = "正在检查您的彩铃服务状态，请稍等...";
-                        Action ac = () => { enterInto(); };
-                        App.getSessionKey(ac);
+                        App.getSessionKey(enterInto);
                     }
                     else {
                         this.txt_message.Text = "";
@@ -187,7 +186,7 @@ namespace WPPhoneRingPanorama
         {
             string sessionKey = IsolatedStorageSettings.ApplicationSettings.Contains("FIELD_USER_SESSION_KEY") ? (string)IsolatedStorageSettings.ApplicationSettings["FIELD_USER_SESSION_KEY"] : "23456";
             string url = string.Format(@"http://apps.ringservice.example/android/crbt/opencrbt/{0}.do?phonenum={1}",
-                 sessionKey, (string)IsolatedStorageSettings.ApplicationSettings["FIELD_USER_PHONE_NUM"]);
+                 sessionKey, IsolatedStorageSettings.ApplicationSettings["FIELD_USER_PHONE_NUM"]);
             this.txt_message.Text = "正在开通彩铃服务，请稍等......";
             this.btn_openCrbt.IsEnabled = false;
             WebClientUtil.ExecuteDownString(url, tr =>
@@ -213,7 +212,7 @@ namespace WPPhoneRingPanorama
             );
         }
 
-        private void button1_Click(object sender, RoutedEventArgs e)
+        private void btn_reset_Click(object sender, RoutedEventArgs e)
         {
             MessageBoxResult result = MessageBox.Show("确定重置号码吗？注意：此操作会导致您需要重新注册哦！", "提示：", MessageBoxButton.OKCancel);
             if (result == MessageBoxResult.Cancel)

@@ -205,7 +205,7 @@ namespace WPPhoneRingPanorama.views
             };
         }
 
-        private void recognizeUserHander(object sender, DownloadStringCompletedEventArgs e)
+        private void recognizeUserHandler(object sender, DownloadStringCompletedEventArgs e)
         {
         }
 

@@ -28,13 +28,13 @@ namespace WPPhoneRingPanorama
         public MainPage()
         {
             InitializeComponent();
-            hander = new EventHandler<EventArgs>(MediaPlayer_MediaStateChanged);
+            mediaStateChangedHandler = new EventHandler<EventArgs>(MediaPlayer_MediaStateChanged);
             this.DataContext = this;
             this.Loaded += new RoutedEventHandler(MainPage_Loaded);
         }
 
         /*
-         * (1) 依赖属性
+         * 依赖属性
          * */
         public static readonly DependencyProperty shouYeDataProperty = DependencyProperty.Register("shouYeData", typeof(ShouYeMode), typeof(MainPage), new PropertyMetadata(null));
 
@@ -52,7 +52,7 @@ namespace WPPhoneRingPanorama
             set { this.SetValue(isShouYeDataLoadingProperty, value); }
         }
 
-        public static readonly DependencyProperty recommCrbtListProperty = DependencyProperty.Register("recommCrbtListProperty", typeof(ObservableCollection<RingInfoMode>), typeof(MainPage), new PropertyMetadata(null));
+        public static readonly DependencyProperty recommCrbtListProperty = DependencyProperty.Register("recommCrbtList", typeof(ObservableCollection<RingInfoMode>), typeof(MainPage), new PropertyMetadata(null));
 
         public ObservableCollection<RingInfoMode> recommCrbtList
         {
@@ -60,7 +60,7 @@ namespace WPPhoneRingPanorama
             set { this.SetValue(recommCrbtListProperty, value); }
         }
 
-        public static readonly DependencyProperty isRecommCrbtListLoadingProperty = DependencyProperty.Register("isRecommCrbtListLoadingProperty", typeof(Boolean), typeof(MainPage), new PropertyMetadata(false));
+        public static readonly DependencyProperty isRecommCrbtListLoadingProperty = DependencyProperty.Register("isRecommCrbtListLoading", typeof(Boolean), typeof(MainPage), new PropertyMetadata(false));
 
         public Boolean isRecommCrbtListLoading
         {
@@ -68,7 +68,7 @@ namespace WPPhoneRingPanorama
             set { this.SetValue(isRecommCrbtListLoadingProperty, value); }
         }
 
-        public static readonly DependencyProperty myCrbtLibProperty = DependencyProperty.Register("myCrbtLibProperty", typeof(ObservableCollection<RingInfoMode>), typeof(MainPage), new PropertyMetadata(null));
+        public static readonly DependencyProperty myCrbtLibProperty = DependencyProperty.Register("myCrbtLib", typeof(ObservableCollection<RingInfoMode>), typeof(MainPage), new PropertyMetadata(null));
 
         public ObservableCollection<RingInfoMode> myCrbtLib
         {
@@ -76,7 +76,7 @@ namespace WPPhoneRingPanorama
             set { this.SetValue(myCrbtLibProperty, value); }
         }
 
-        public static readonly DependencyProperty isMyCrbtLibLoadingProperty = DependencyProperty.Register("isMyCrbtLibLoadingProperty", typeof(Boolean), typeof(MainPage), new PropertyMetadata(false));
+        public static readonly DependencyProperty isMyCrbtLibLoadingProperty = DependencyProperty.Register("isMyCrbtLibLoading", typeof(Boolean), typeof(MainPage), new PropertyMetadata(false));
 
         public Boolean isMyCrbtLibLoading
         {
@@ -102,7 +102,7 @@ namespace WPPhoneRingPanorama
         //引用数据填充页面
         protected override void OnNavigatedTo(NavigationEventArgs e)
         {
-            Microsoft.Xna.Framework.Media.MediaPlayer.MediaStateChanged += hander;
+            Microsoft.Xna.Framework.Media.MediaPlayer.MediaStateChanged += mediaStateChangedHandler;
             if ((Application.Current as App).shouYeData != null && shouYeData == null)
             {
                 shouYeData = (Application.Current as App).shouYeData;
@@ -305,7 +305,7 @@ namespace WPPhoneRingPanorama
         /// </summary>
         private void loading_ShouYeData(int times = 0)
         {
-            String url = String.Format("http://apps.ringservice.example/android/crbt/queryplaymode/{0}.do", (String)IsolatedStorageSettings.ApplicationSettings["FIELD_USER_SESSION_KEY"]);
+            String url = String.Format("http://apps.ringservice.example/android/crbt/queryplaymode/{0}.do", IsolatedStorageSettings.ApplicationSettings["FIELD_USER_SESSION_KEY"]);
             url = url + "?t=" + DateTime.Now.Millisecond.ToString();
             isShouYeDataLoading = true;
             rad_guding_paly.IsEnabled = false;
@@ -470,18 +470,16 @@ namespace WPPhoneRingPanorama
             }
 
             (Application.Current as App).ringInfo = myCrbtLib.ElementAt<RingInfoMode>(lbox_ringLib.SelectedIndex);
-            if (((Application.Current as App).ringInfo as RingInfoMode).crbtProId.StartsWith("81003"))
+            if ((Application.Current as App).ringInfo.crbtProId.StartsWith("81003"))
             {//如果选中的是常规彩铃跳转到铃音操作页面
                 StringBuilder nexturl = new StringBuilder("/views/RingtoneOperate.xaml?");
                 nexturl.Append("pagetype=").Append("crbtlib");
-                string temp = nexturl.ToString();
-                NavigationService.Navigate(new Uri(temp, UriKind.Relative));
+                NavigationService.Navigate(new Uri(nexturl.ToString(), UriKind.Relative));
 
             }
             else
             {
-                string temp = "/views/RingBoxOperate.xaml";
-                NavigationService.Navigate(new Uri(temp, UriKind.Relative));
+                NavigationService.Navigate(new Uri("/views/RingBoxOperate.xaml", UriKind.Relative));
             }
             lbox_ringLib.SelectedIndex = -1;
         }
@@ -496,8 +494,7 @@ namespace WPPhoneRingPanorama
             (Application.Current as App).ringInfo = recommCrbtList.ElementAt<RingInfoMode>(lbox_recommRingList.SelectedIndex);
             StringBuilder nexturl = new StringBuilder("/views/RingtoneOperate.xaml?");
             nexturl.Append("pagetype=").Append("recomcrbtlist");
-            string temp = nexturl.ToString();
-            NavigationService.Navigate(new Uri(temp, UriKind.Relative));
+            NavigationService.Navigate(new Uri(nexturl.ToString(), UriKind.Relative));
             lbox_recommRingList.SelectedIndex = -1;
         }
 
@@ -591,7 +588,7 @@ namespace WPPhoneRingPanorama
                 request_hide_Btn_Reload.Clear();
             }
         }
-        private EventHandler<EventArgs> hander;
+        private EventHandler<EventArgs> mediaStateChangedHandler;
         private Button btn_reload;
         private Button play_btn;
 
@@ -718,8 +715,7 @@ namespace WPPhoneRingPanorama
             Song s = null;
             try
             {
-                bool IsNetWorkAvailable = NetworkInterface.GetIsNetworkAvailable();
-                if (IsNetWorkAvailable)
+                if (NetworkInterface.GetIsNetworkAvailable())
                 {
                     Uri uri = new Uri(songaddress, UriKind.RelativeOrAbsolute);
                     s = Song.FromUri(songaddress, uri);
@@ -742,7 +738,7 @@ namespace WPPhoneRingPanorama
 
         protected override void OnNavigatingFrom(NavigatingCancelEventArgs e)
         {
-            MediaPlayer.MediaStateChanged -= hander;
+            MediaPlayer.MediaStateChanged -= mediaStateChangedHandler;
             IsolatedStorageSettings.ApplicationSettings["FromPage"] = "MainPage";
             base.OnNavigatingFrom(e);
         }

@@ -145,8 +145,7 @@ namespace WPPhoneRingPanorama
                     break;
                 }
             }
-            string md = MD5Core.GetHashString(sb.ToString()).ToLower();
-            return md;
+            return MD5Core.GetHashString(sb.ToString()).ToLower();
         }
 
         // Code to execute when the application is activated (brought to foreground)

@@ -7,7 +7,7 @@ using Microsoft.Xna.Framework.Media;
 using WindowsPhone;
 using Xunit;
 
-/// <summary>One test a job of JOBS.md, driven as a user drives the app.</summary>
+/// <summary>One test for each thing a user does with the app, driven as a user drives it.</summary>
 public class JobTests : PhoneTest
 {
     private const string Subscriber = "18900000001";

@@ -3,7 +3,7 @@ using System.Windows;
 using WindowsPhone;
 using Xunit;
 
-/// <summary>The rules and error paths that what the user does rests on.</summary>
+/// <summary>The rules and error paths that the user's tasks rest on.</summary>
 public class RuleTests : PhoneTest
 {
     private const string Subscriber = "18900000001";
